@@ -274,7 +274,7 @@ static class FruitXPPatcher
 
     // replace every fruitxp.com in the file, as Latin-1 and as UTF-16 text,
     // keeping the letter case the file already has
-    static int PatchDomain(byte[] data)
+    internal static int PatchDomain(byte[] data)
     {
         int n = 0;
         // Code page 28591 is Latin-1, where each character is one byte. Encoding.Unicode is
@@ -303,7 +303,7 @@ static class FruitXPPatcher
     }
 
     // rewrite the IRC server address and port in the form (DFM) resource, the rest of the form untouched
-    static byte[] PatchDfm(byte[] dfm, string host, int port)
+    internal static byte[] PatchDfm(byte[] dfm, string host, int port)
     {
         // IrcAddr : string (type 6), followed by its length byte
         byte[] key = Concat(new byte[] { 7 }, Encoding.ASCII.GetBytes("IrcAddr"), new byte[] { 6 });
@@ -473,7 +473,7 @@ static class FruitXPPatcher
 
     // --- the window ---------------------------------------------------------------------
 
-    sealed class PatcherForm : Form
+    internal sealed class PatcherForm : Form
     {
         readonly TextBox pathBox;
         readonly Button browse, go;
