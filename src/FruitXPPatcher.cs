@@ -481,7 +481,7 @@ static class FruitXPPatcher
         readonly ProgressBar bar;
         /// <summary>
         /// Becomes true once the file is known to be patched. After that, Go launches the game, and
-        /// Refresh2 ignores later edits to the path.
+        /// RefreshStatus ignores later edits to the path.
         /// </summary>
         bool done;
 
@@ -512,7 +512,7 @@ static class FruitXPPatcher
             pathBox = new TextBox() { Text = path, Location = new Point(23, 136), Size = new Size(352, 24) };
             // Every edit to the path re-hashes the file through Status to refresh the message and
             // the button.
-            pathBox.TextChanged += delegate { Refresh2(); };
+            pathBox.TextChanged += delegate { RefreshStatus(); };
             browse = new Button() { Text = "Browse...", Location = new Point(383, 135), Size = new Size(75, 26),
                                     ForeColor = Color.Black, BackColor = SystemColors.Control };
             browse.Click += delegate { Browse(); };
@@ -538,13 +538,13 @@ static class FruitXPPatcher
             Controls.AddRange(new Control[] { title, desc, pl, pathBox, browse, go, bar, status, web, legal });
             // Sets the first status message and enables or disables the button for the initial
             // path.
-            Refresh2();
+            RefreshStatus();
 
             ActiveControl = go;
             if (auto) Shown += delegate { Go(); };
         }
 
-        void Refresh2()
+        void RefreshStatus()
         {
             if (done) return;
             switch (FruitXPPatcher.Status(pathBox.Text))
