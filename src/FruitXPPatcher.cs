@@ -318,10 +318,9 @@ static class FruitXPPatcher
         byte[] host8 = Encoding.ASCII.GetBytes(host);
         // The form is rebuilt from three pieces: everything up to the length byte, the new length
         // and host, and everything after the old string.
-        byte[] tmp = Concat(Slice(dfm, 0, len),
-                            new byte[] { (byte)host8.Length }, host8,
-                            Slice(dfm, len + 1 + oldLen, dfm.Length - len - 1 - oldLen));
-        dfm = tmp;
+        dfm = Concat(Slice(dfm, 0, len),
+                     new byte[] { (byte)host8.Length }, host8,
+                     Slice(dfm, len + 1 + oldLen, dfm.Length - len - 1 - oldLen));
 
         // IrcPort : integer, 2=Int8 (1 byte), 3=Smallint (2 bytes), 4=Longint (4 bytes)
         byte[] key2 = Concat(new byte[] { 7 }, Encoding.ASCII.GetBytes("IrcPort"));
