@@ -306,31 +306,31 @@ static class FruitXPPatcher
     internal static byte[] PatchDfm(byte[] dfm, string host, int port)
     {
         // IrcAddr : string (type 6), followed by its length byte
-        byte[] key = Concat(new byte[] { 7 }, Encoding.ASCII.GetBytes("IrcAddr"), new byte[] { 6 });
+        byte[] addrKey = Concat(new byte[] { 7 }, Encoding.ASCII.GetBytes("IrcAddr"), new byte[] { 6 });
         // DFM property names are stored as a length byte followed by ASCII text; 7 is the length
         // of "IrcAddr". The 6 that follows is the short-string value type.
-        int i = IndexOf(dfm, key, 0);
+        int i = IndexOf(dfm, addrKey, 0);
         if (i < 0) throw new Exception("IrcAddr not found in the form");
 
-        // At len sits the string's one-byte length, so the new host must be at most 255 ASCII
+        // At lenAt sits the string's one-byte length, so the new host must be at most 255 ASCII
         // bytes. An old 10-byte value replaced by 15 bytes makes the form 5 bytes longer.
-        int len = i + key.Length, oldLen = dfm[len];
+        int lenAt = i + addrKey.Length, oldLen = dfm[lenAt];
         byte[] host8 = Encoding.ASCII.GetBytes(host);
         // The form is rebuilt from three pieces: everything up to the length byte, the new length
         // and host, and everything after the old string.
-        dfm = Concat(Slice(dfm, 0, len),
+        dfm = Concat(Slice(dfm, 0, lenAt),
                      new byte[] { (byte)host8.Length }, host8,
-                     Slice(dfm, len + 1 + oldLen, dfm.Length - len - 1 - oldLen));
+                     Slice(dfm, lenAt + 1 + oldLen, dfm.Length - lenAt - 1 - oldLen));
 
         // IrcPort : integer, 2=Int8 (1 byte), 3=Smallint (2 bytes), 4=Longint (4 bytes)
-        byte[] key2 = Concat(new byte[] { 7 }, Encoding.ASCII.GetBytes("IrcPort"));
+        byte[] portKey = Concat(new byte[] { 7 }, Encoding.ASCII.GetBytes("IrcPort"));
         // No type byte is appended to this key, because the integer type varies; it is read next.
-        int j = IndexOf(dfm, key2, 0);
+        int j = IndexOf(dfm, portKey, 0);
         if (j < 0) throw new Exception("IrcPort not found in the form");
-        int len2 = j + key2.Length, oldLen2 = dfm[len2];
+        int typeAt = j + portKey.Length, oldType = dfm[typeAt];
         // Maps the DFM integer type code to its value size: 2 gives 1 byte, 3 gives 2, 4 gives 4.
         // Any other code stops the patch.
-        int valLen = oldLen2 == 4 ? 4 : (oldLen2 == 3 ? 2 : (oldLen2 == 2 ? 1 : -1));
+        int valLen = oldType == 4 ? 4 : (oldType == 3 ? 2 : (oldType == 2 ? 1 : -1));
         if (valLen < 0) throw new Exception("unexpected IrcPort value");
         // BitConverter writes in machine order, which is little-endian on Windows, the same order
         // DFM uses. A port of 6667 becomes type 3 followed by bytes 0B 1A.
@@ -339,7 +339,7 @@ static class FruitXPPatcher
             : Concat(new byte[] { 4 }, BitConverter.GetBytes(port));         // longint
         // The old type byte and old value are dropped and replaced by val. An old one-byte Int8
         // value therefore grows the form by one byte.
-        return Concat(Slice(dfm, 0, len2), val, Slice(dfm, len2 + 1 + valLen, dfm.Length - len2 - 1 - valLen));
+        return Concat(Slice(dfm, 0, typeAt), val, Slice(dfm, typeAt + 1 + valLen, dfm.Length - typeAt - 1 - valLen));
     }
 
     /// <summary>
