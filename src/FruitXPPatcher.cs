@@ -11,6 +11,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -257,11 +258,11 @@ static class FruitXPPatcher
         // read.
         if (Sha256(zip) != UpxZipSha256) throw new Exception("the downloaded UPX does not match its checksum");
 
-        using (System.IO.Compression.ZipArchive z = new System.IO.Compression.ZipArchive(new MemoryStream(zip), System.IO.Compression.ZipArchiveMode.Read))
+        using (ZipArchive z = new ZipArchive(new MemoryStream(zip), ZipArchiveMode.Read))
         {
             // The entry path includes the archive's top-level folder, so a renamed folder gives
             // the "not found" error.
-            System.IO.Compression.ZipArchiveEntry e = z.GetEntry("upx-4.2.4-win64/upx.exe");
+            ZipArchiveEntry e = z.GetEntry("upx-4.2.4-win64/upx.exe");
             if (e == null) throw new Exception("upx.exe not found in the UPX download");
             byte[] u;
             using (Stream s = e.Open())
@@ -394,7 +395,7 @@ static class FruitXPPatcher
                 UseShellExecute = false, CreateNoWindow = true,
                 RedirectStandardError = true, RedirectStandardOutput = true
             };
-        using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(si))
+        using (Process p = Process.Start(si))
         {
             // The output is collected only so that it can be shown in the exception message.
             string msg = p.StandardError.ReadToEnd() + p.StandardOutput.ReadToEnd();
