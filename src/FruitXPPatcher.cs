@@ -508,7 +508,7 @@ static class FruitXPPatcher
             Label desc = new Label() { Text = "The fruit machine is back online! This connects your original FruitXP 1.6\n" +
                                               "to the revived servers at www." + Domain + ".",
                                        AutoSize = true, Location = new Point(23, 66) };
-            Label pl = new Label() { Text = "FruitXP.exe:", AutoSize = true, Location = new Point(23, 116) };
+            Label pathLabel = new Label() { Text = "FruitXP.exe:", AutoSize = true, Location = new Point(23, 116) };
             pathBox = new TextBox() { Text = path, Location = new Point(23, 136), Size = new Size(352, 24) };
             // Every edit to the path re-hashes the file through Status to refresh the message and
             // the button.
@@ -535,7 +535,7 @@ static class FruitXPPatcher
                                         AutoSize = true, Location = new Point(160, 274), ForeColor = Color.FromArgb(175, 202, 255),
                                         Font = new Font("Segoe UI", 7.5f) };
 
-            Controls.AddRange(new Control[] { title, desc, pl, pathBox, browse, go, bar, status, web, legal });
+            Controls.AddRange(new Control[] { title, desc, pathLabel, pathBox, browse, go, bar, status, web, legal });
             // Sets the first status message and enables or disables the button for the initial
             // path.
             RefreshStatus();
